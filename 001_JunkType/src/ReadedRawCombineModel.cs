@@ -21,7 +21,7 @@ namespace JunkType
     public class J_AnimeData
     {
         /// <summary>
-        /// Outer index is the frame, going by the reader. Each entry is a Matrix array.
+        /// Outer index is the bone, inner the frame, as J_AnimeProcessor bakes them.
         /// </summary>
         public Microsoft.Xna.Framework.Matrix[][] MotionFrames;
         public Microsoft.Xna.Framework.Matrix[] InverseBindPose;

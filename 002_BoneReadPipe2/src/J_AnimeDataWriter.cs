@@ -1,4 +1,5 @@
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content.Pipeline;
 using Microsoft.Xna.Framework.Content.Pipeline.Serialization.Compiler;
 
 namespace BoneReadPipe2
@@ -24,7 +25,7 @@ namespace BoneReadPipe2
         {
             // Names the runtime reader by assembly-qualified type name, so it has to match the
             // reader's namespace and the game assembly name exactly.
-            return "Junk_XNA.J_AnimeReader, Junk_XNA";
+            return "JunkType.J_AnimeReader, JunkType";
         }
     }
 }

@@ -95,7 +95,7 @@ namespace BoneReadPipe2
 
                 foreach (var anim in skeleton.Animations)
                 {
-                    foreach (AnimationChannel channel in anim.Value.Channels)
+                    foreach (KeyValuePair<string, AnimationChannel> channel in anim.Value.Channels)
                     {   // モーションボーン登録
                         MotionBone motionBone;
                         motionBone.boneName = channel.Key;

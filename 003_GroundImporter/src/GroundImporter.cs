@@ -591,7 +591,7 @@ namespace GroundImporter
 
                         // Both axes are flipped, so the map's first row and column end up at the
                         // bottom right of the image.
-                        save.SetPixel(putObj.HeightMap.Length - xx - 1, putObj.HeightMap.Length - zz - 1, Color.FromArgb(255, d2, d2, d2));
+                        save.SetPixel(putObj.HeightMap.Length - xx - 1, putObj.HeightMap.Length - zz - 1, System.Drawing.Color.FromArgb(255, d2, d2, d2));
                     }
                 }
                 save.Save(path, System.Drawing.Imaging.ImageFormat.Png);

@@ -36,7 +36,7 @@ namespace GroundImporter
             {
                 // Other platforms load the reader from another assembly by name, so that name must
                 // match the reader built into the game.
-                return "Junk_XNA.HeightMapReader, Junk_XNA";
+                return "JunkType.HeightMapReader, JunkType";
             }
         }
     }
