@@ -3,6 +3,10 @@ using System.IO;
 using Microsoft.Xna.Framework.Content.Pipeline;
 using Microsoft.Xna.Framework.Content.Pipeline.Processors;
 using MonoGame.Framework.Content.Pipeline.Builder;
+using Xunit;
+
+// One build at a time, as mgcb runs them.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
