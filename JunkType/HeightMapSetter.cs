@@ -18,47 +18,47 @@ namespace JunkType
         public float GetLandHeight(ref Vector3 _Pos)
         {
             float ReturnVal = 0f;
-            float num9;
-            float num10;
+            float s1;
+            float s2;
             // Grid coordinates: offset from P_pos, then scaled per axis. For example, X 12.5 with
-            // P_pos[0] 10 and SetedFact[0] 2 gives 5.0.
-            float num3 = (_Pos.X - P_pos[0]) * SetedFact[0];
-            float num4 = (_Pos.Z - P_pos[2]) * SetedFact[1];
-            int num5 = (int)Math.Floor((double)num3);
-            int num6 = (int)Math.Floor((double)num4);
+            // X_min 10 and SetedFact[0] 2 gives 5.0.
+            float al_x = (_Pos.X - P_pos[(int)Ground_Pos_ID.X_min]) * SetedFact[0];
+            float al_z = (_Pos.Z - P_pos[(int)Ground_Pos_ID.Z_min]) * SetedFact[1];
+            int x = (int)Math.Floor(al_x);
+            int z = (int)Math.Floor(al_z);
             // Positions with a floor index below 0, or at the last index or beyond, return 0.
             // This keeps the +1 neighbour reads inside the arrays.
-            if (num5 < 0 || num5 >= HeightMap[0].Length - 1 || num6 < 0 || num6 >= HeightMap.Length - 1)
+            if (x < 0 || x >= HeightMap[0].Length - 1 || z < 0 || z >= HeightMap.Length - 1)
             {
                 return ReturnVal;
             }
-            // Fractional part in 0..1, since num4 is 0 or more here. At 5.25 the weight is 0.25
+            // Fractional part in 0..1, since al_z is 0 or more here. At 5.25 the weight is 0.25
             // toward the next row.
-            float num7 = num4 % 1f;
-            float num10_11 = HeightMap[num6][num5];
-            float num10_12 = HeightMap[num6 + 1][num5];
-            float num10_31 = HeightMap[num6][num5 + 1];
-            float num10_32 = HeightMap[num6 + 1][num5 + 1];
-            float num8 = num3 % 1f;
+            float remZ = al_z % 1f;
+            float d11 = HeightMap[z][x];
+            float d21 = HeightMap[z + 1][x];
+            float d12 = HeightMap[z][x + 1];
+            float d22 = HeightMap[z + 1][x + 1];
+            float remX = al_x % 1f;
             // Bilinear blend: along X first on both rows, then between the rows along Z. The zero
             // checks only skip a Lerp whose result would be the same.
-            if (num8 != 0)
+            if (remX != 0)
             {
-                num9 = MathHelper.Lerp(num10_11, num10_31, num8);
-                num10 = MathHelper.Lerp(num10_12, num10_32, num8);
+                s1 = MathHelper.Lerp(d11, d12, remX);
+                s2 = MathHelper.Lerp(d21, d22, remX);
             }
             else
             {
-                num9 = num10_11;
-                num10 = num10_12;
+                s1 = d11;
+                s2 = d21;
             }
-            if (num7 != 0)
+            if (remZ != 0)
             {
-                ReturnVal = MathHelper.Lerp(num9, num10, num7);
+                ReturnVal = MathHelper.Lerp(s1, s2, remZ);
             }
             else
             {
-                ReturnVal = num9;
+                ReturnVal = s1;
             }
             return ReturnVal;
         }
@@ -69,43 +69,43 @@ namespace JunkType
         public float GetLandHeight(ref Vector3 _Pos, out float tgtAl_x, out float tgtAl_z)
         {
             float ReturnVal = 0f;
-            float num9;
-            float num10;
-            float num3 = (_Pos.X - P_pos[0]) * SetedFact[0];
-            float num4 = (_Pos.Z - P_pos[2]) * SetedFact[1];
-            int num5 = (int)Math.Floor((double)num3);
-            int num6 = (int)Math.Floor((double)num4);
-            if (num5 < 0 || num5 >= HeightMap[0].Length - 1 || num6 < 0 || num6 >= HeightMap.Length - 1)
+            float s1;
+            float s2;
+            float al_x = (_Pos.X - P_pos[(int)Ground_Pos_ID.X_min]) * SetedFact[0];
+            float al_z = (_Pos.Z - P_pos[(int)Ground_Pos_ID.Z_min]) * SetedFact[1];
+            int x = (int)Math.Floor(al_x);
+            int z = (int)Math.Floor(al_z);
+            if (x < 0 || x >= HeightMap[0].Length - 1 || z < 0 || z >= HeightMap.Length - 1)
             {
                 tgtAl_x = -1f;
                 tgtAl_z = -1f;
                 return ReturnVal;
             }
-            tgtAl_x = num3;
-            tgtAl_z = num4;
-            float num7 = num4 % 1f;
-            float num10_11 = HeightMap[num6][num5];
-            float num10_12 = HeightMap[num6 + 1][num5];
-            float num10_31 = HeightMap[num6][num5 + 1];
-            float num10_32 = HeightMap[num6 + 1][num5 + 1];
-            float num8 = num3 % 1f;
-            if (num8 != 0)
+            tgtAl_x = al_x;
+            tgtAl_z = al_z;
+            float remZ = al_z % 1f;
+            float d11 = HeightMap[z][x];
+            float d21 = HeightMap[z + 1][x];
+            float d12 = HeightMap[z][x + 1];
+            float d22 = HeightMap[z + 1][x + 1];
+            float remX = al_x % 1f;
+            if (remX != 0)
             {
-                num9 = MathHelper.Lerp(num10_11, num10_31, num8);
-                num10 = MathHelper.Lerp(num10_12, num10_32, num8);
+                s1 = MathHelper.Lerp(d11, d12, remX);
+                s2 = MathHelper.Lerp(d21, d22, remX);
             }
             else
             {
-                num9 = num10_11;
-                num10 = num10_12;
+                s1 = d11;
+                s2 = d21;
             }
-            if (num7 != 0)
+            if (remZ != 0)
             {
-                ReturnVal = MathHelper.Lerp(num9, num10, num7);
+                ReturnVal = MathHelper.Lerp(s1, s2, remZ);
             }
             else
             {
-                ReturnVal = num9;
+                ReturnVal = s1;
             }
             return ReturnVal;
         }

@@ -11,11 +11,11 @@ namespace JunkType
         /// </summary>
         protected override J_AnimeData Read(ContentReader input, J_AnimeData existingInstance)
         {
-            J_AnimeData Storaging = new J_AnimeData();
-            Storaging.InverseBindPose = input.ReadObject< Matrix[] >();
-            Storaging.BoneIndex_Pearent = input.ReadObject<Int32[]>();
-            Storaging.MotionFrames = input.ReadObject<Matrix[][]>();
-            return Storaging;
+            J_AnimeData data = new J_AnimeData();
+            data.InverseBindPose = input.ReadObject< Matrix[] >();
+            data.BoneIndex_Pearent = input.ReadObject<Int32[]>();
+            data.MotionFrames = input.ReadObject<Matrix[][]>();
+            return data;
         }
     }
     public class J_AnimeData
