@@ -264,14 +264,14 @@ namespace BoneReadPipe2
 
                     // Number of frames from the frame after the previous key up to this key; 0 or
                     // less means the key sits on the next free frame or overlaps an earlier one.
-                    int num = endNum - startNum;
+                    int gapFrames = endNum - startNum;
 
-                    if (num > 0)
+                    if (gapFrames > 0)
                     {
-                        // Blend steps run from 1/(num+1) up to 1, so the last frame written equals
-                        // this key. With num = 3: 0.25, 0.5, 0.75, 1.0.
-                        float nowfact = (float)(1.0f / (num + 1));
-                        for (int a = 0; a <= num; a++)
+                        // Blend steps run from 1/(gapFrames+1) up to 1, so the last frame written
+                        // equals this key. With gapFrames = 3: 0.25, 0.5, 0.75, 1.0.
+                        float nowfact = 1.0f / (gapFrames + 1);
+                        for (int a = 0; a <= gapFrames; a++)
                         {   // frameキー間追加
                             // For i = 0 (a first key after frame 0) there is no earlier key, so the
                             // frames up to it hold the first key.
@@ -287,8 +287,8 @@ namespace BoneReadPipe2
                     }
 
                     // The next gap starts right after this key. Because the sort puts keys in
-                    // ascending order, a duplicate keyNum gives a negative num and the later key
-                    // overwrites its own frame.
+                    // ascending order, a duplicate keyNum gives a negative gapFrames and the later
+                    // key overwrites its own frame.
                     startNum = endNum + 1;
                 }
 
@@ -312,29 +312,27 @@ namespace BoneReadPipe2
         /// </summary>
         private void RemakingMxConvQ(Matrix m1, Matrix m2, ref Matrix m3, float fact)
         {
-            Vector3 position1;
-            Quaternion quaternion1;
-            Vector3 position0;
+            Vector3 translation1;
+            Quaternion rotation1;
+            Vector3 scale1;
 
-            // Decompose outputs scale, rotation and translation in that order, so position0 and
-            // position2 are scales and position1 and position3 are translations.
-            m1.Decompose(out position0, out quaternion1, out position1);
-            Vector3 position3;
-            Quaternion quaternion2;
-            Vector3 position2;
-            m2.Decompose(out position2, out quaternion2, out position3);
+            m1.Decompose(out scale1, out rotation1, out translation1);
+            Vector3 translation2;
+            Quaternion rotation2;
+            Vector3 scale2;
+            m2.Decompose(out scale2, out rotation2, out translation2);
             m3 = Matrix.Identity;
 
             #region 拡張項目
             // With scale off, the result always has unit scale, even if the keys were scaled.
             if (PutScaleFlg)
             {
-                m3 = Matrix.CreateScale(Vector3.Lerp(position0, position2, fact));
+                m3 = Matrix.CreateScale(Vector3.Lerp(scale1, scale2, fact));
             }
             #endregion
 
-            m3 *= Matrix.CreateFromQuaternion(Quaternion.Slerp(quaternion1, quaternion2, fact));
-            m3 *= Matrix.CreateTranslation(Vector3.Lerp(position1, position3, fact));
+            m3 *= Matrix.CreateFromQuaternion(Quaternion.Slerp(rotation1, rotation2, fact));
+            m3 *= Matrix.CreateTranslation(Vector3.Lerp(translation1, translation2, fact));
         }
 
 
