@@ -72,8 +72,7 @@ namespace GroundImporter
         [DisplayName("Divide Count")]
         public ushort DivideCount { get { return Dividecount; } set { Dividecount = value; } }
         /// <summary>
-        /// Never assigned in the shown code, so it stays zero and the DivideCount override in
-        /// Process never runs.
+        /// Never assigned, so it stays zero and the DivideCount override in Process never runs.
         /// </summary>
         private ushort PowerdDivide;
 
@@ -153,7 +152,6 @@ namespace GroundImporter
             }
             catch (Exception e)
             {
-                string msg = e.Message;
                 // Any failure is rethrown with only the message kept, so the original exception
                 // type and stack trace are lost.
                 throw new NotImplementedException(e.Message);
@@ -224,9 +222,6 @@ namespace GroundImporter
                         int i1 = indices[i + 0];
                         int i2 = indices[i + 1];
                         int i3 = indices[i + 2];
-                        Vector3 v1 = posList[i1];
-                        Vector3 v2 = posList[i2];
-                        Vector3 v3 = posList[i3];
                         Triangle triangle = new Triangle();
 
                         triangle.vx = new Vector3[3];
@@ -352,7 +347,6 @@ namespace GroundImporter
 
             foreach (Triangle triangle in TriangleList)
             {
-                Triangle tg = triangle;
                 bool hit = false;
                 for (int i = 0; i < BpoLists.Length; i++)
                 {
@@ -370,7 +364,7 @@ namespace GroundImporter
                             if (Math.Abs(pX) < divideFactX * 2f + BpoSegment2)
                             {
                                 hit = true;
-                                BpoLists[i][j].Add(tg);
+                                BpoLists[i][j].Add(triangle);
                             }
                         }
                     }
@@ -464,10 +458,8 @@ namespace GroundImporter
                 {
                     if (!allHitFlg[zz][xx])
                     {
-                        enHitFlg t = this.UnHitfill;
-
                         //値を入れられなかった場合の対応
-                        switch (t)
+                        switch (this.UnHitfill)
                         {
                             case enHitFlg.marge:
                                 SetReHitFlg_1(xx, zz, ref allHitFlg, ref hitcount);

@@ -18,14 +18,13 @@ namespace GroundImporter
         /// </summary>
         protected override HeightMapSetter Read(ContentReader input, HeightMapSetter existingInstance)
         {
-            HeightMapSetter returnVal = new HeightMapSetter
+            return new HeightMapSetter
             {
                 SetedFact       = input.ReadObject<float[]>(),
                 SetedfactLength = input.ReadObject<float>(),
                 P_pos           = input.ReadObject<float[]>(),
                 HeightMap       = input.ReadObject<float[][]>(),
             };
-            return returnVal;
         }
 
     }
